@@ -147,7 +147,7 @@ namespace RobotStudio.API.Internal
             // asynchronously load preview
 
             var preview = await GetPreviewAsync(new Uri(previewUrl));
-            return new DocumentInfo(this, (url), fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, remote:true, downloaded: downloaded, rating: rating, thumbnailUrl: new Uri(previewUrl));
+            return new DocumentInfo(this, (url), fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, online: true, downloaded: downloaded, rating: rating, previewUrl: new Uri(previewUrl));
         }
 
         /// <summary>

@@ -177,9 +177,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
         DirectoryInfo info = new DirectoryInfo(subdir);
         if ((info.Attributes & FileAttributes.Hidden) == 0)
         {
-          // The root prefix is cut off and leading backslashes removed; for example, Url "D:\Lib"
-          // and subdir "D:\Lib\Arms" give "Arms".
-          yield return subdir.Substring(Url.Length).TrimStart('\\');
+          // The root prefix is cut off and leading directory separators removed; for example, Url
+          // "D:\Lib" and subdir "D:\Lib\Arms" give "Arms".
+          yield return subdir.Substring(Url.Length).TrimStart(Path.DirectorySeparatorChar);
         }
       }
     }
@@ -190,7 +190,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
       {
         foreach (string file in Directory.GetFiles(Path.Combine(Url, folderUrl)))
         {
-          yield return file.Substring(Url.Length).TrimStart('\\');
+          yield return file.Substring(Url.Length).TrimStart(Path.DirectorySeparatorChar);
         }
       }
       else
@@ -202,7 +202,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
         {
           foreach (string file in Directory.GetFiles(Path.Combine(Url, folderUrl), filter))
           {
-            yield return file.Substring(Url.Length).TrimStart('\\');
+            yield return file.Substring(Url.Length).TrimStart(Path.DirectorySeparatorChar);
           }
         }
       }
