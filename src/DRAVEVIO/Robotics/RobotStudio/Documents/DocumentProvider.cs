@@ -273,14 +273,13 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
       AppendElement(configElement, "GalleryMenu", GalleryMenu);
       AppendElement(configElement, "GalleryStyle", GalleryStyle.ToString());
       AppendElement(configElement, "IncludeInSearch", XmlConvert.ToString(IncludeInSearch));
-      // When no substitution matches, the raw directory is used instead; FindSubstitution is then
-      // applied a second time to that value before it is written.
+      // When no substitution matches, the raw directory is written instead.
       string local = DocumentManager.FindSubstitution(this.LocalDirectory);
       if (string.IsNullOrEmpty(local))
       {
         local = this.LocalDirectory;
       }
-      AppendElement(configElement, "LocalDirectory", DocumentManager.FindSubstitution(local));
+      AppendElement(configElement, "LocalDirectory", local);
       AppendElement(configElement, "Locked", XmlConvert.ToString(Locked));
     }
 
