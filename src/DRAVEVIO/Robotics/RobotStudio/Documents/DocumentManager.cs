@@ -383,8 +383,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 					// the provider expects.
 					return current.GetDocumentInfo(documentUrl.Substring(current.Url.Length + current.FolderSeparator.Length));
 				}
-				// The + 1 assumes a one-character separator after LocalDirectory.
-				if (documentUrl.StartsWith(current.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
+				// The + 1 assumes a one-character separator after LocalDirectory; providers without
+				// a local directory are skipped, so an empty prefix cannot match every path.
+				if (!string.IsNullOrEmpty(current.LocalDirectory) && documentUrl.StartsWith(current.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					return current.GetLocalCopyInfo(documentUrl.Substring(current.LocalDirectory.Length + 1));
 				}
