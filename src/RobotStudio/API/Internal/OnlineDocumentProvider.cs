@@ -162,7 +162,7 @@ namespace RobotStudio.API.Internal
             // Takes the text after the last '=', lower-cased, e.g. "get?id=A.RSLIB" becomes
             // "a.rslib".
             var fileName = documentUrl.Split('=').Last().ToLowerInvariant();
-            return Path.Combine(this.Url, fileName);
+            return Path.Combine(this.LocalDirectory, fileName);
         }
 
         protected internal override DocumentInfo GetLocalCopyInfo(string relativePath)
@@ -172,7 +172,7 @@ namespace RobotStudio.API.Internal
 
         protected internal override LocalCopyStatus GetLocalCopyStatus(DocumentInfo docInfo)
         {
-            var localFileName = Path.Combine(this.Url, docInfo.FileName);
+            var localFileName = Path.Combine(this.LocalDirectory, docInfo.FileName);
             if (!File.Exists(localFileName))
             {
                 return LocalCopyStatus.LocalCopyNotFound;
