@@ -40,9 +40,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     [Fact]
     public void ShutdownSavesThePersistentProvidersForTheNextInitialize()
     {
-      ConfigPath();
       string folder = TestSupport.NewFolder();
       string local = TestSupport.NewFolder();
+      ConfigPath();
       try
       {
         string[] shutdown = InNewDomain(AddProvidersAndShutdown, folder + "|" + local).Split('\n');
