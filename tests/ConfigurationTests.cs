@@ -90,8 +90,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       string file = Path.Combine(TestSupport.NewFolder(), "providers.xml");
       File.WriteAllText(file, xml);
 
-      List<Exception> errors = new List<Exception>();
-      List<DocumentProvider> loaded = CollectErrors(errors, () => DocumentManager.LoadProviders(file).ToList());
+      List<DocumentProvider> loaded = null;
+      List<Exception> errors = TestSupport.ErrorsDuring(() => loaded = DocumentManager.LoadProviders(file).ToList());
 
       Assert.Empty(loaded);
       Assert.Single(errors);
@@ -113,8 +113,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       xml.DocumentElement.PrependChild(unknown);
       xml.Save(file);
 
-      List<Exception> errors = new List<Exception>();
-      List<DocumentProvider> loaded = CollectErrors(errors, () => DocumentManager.LoadProviders(file).ToList());
+      List<DocumentProvider> loaded = null;
+      List<Exception> errors = TestSupport.ErrorsDuring(() => loaded = DocumentManager.LoadProviders(file).ToList());
 
       Assert.Equal(new[] { Describe(good) }, loaded.Select(Describe));
       Assert.Single(errors);
@@ -169,20 +169,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       finally
       {
         DocumentManager.UrlSubstitutions.Remove(gallery);
-      }
-    }
-
-    private static T CollectErrors<T>(List<Exception> errors, Func<T> action)
-    {
-      EventHandler<ExceptionEventArgs> onError = (s, e) => errors.Add(e.Exception);
-      DocumentManager.Error += onError;
-      try
-      {
-        return action();
-      }
-      finally
-      {
-        DocumentManager.Error -= onError;
       }
     }
 

@@ -97,12 +97,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       RobotAppsDocumentProvider unreachable = new RobotAppsDocumentProvider(Guid.NewGuid().ToString(), "http://127.0.0.1:9/catalogue", "Unreachable", "*.*");
       unreachable.Persistent = false;
       DocumentManager.Providers.Add(unreachable);
-      List<Exception> errors = new List<Exception>();
-      EventHandler<ExceptionEventArgs> onError = (s, e) => errors.Add(e.Exception);
-      DocumentManager.Error += onError;
       try
       {
-        var found = TestSupport.Search(new SearchSpec(unreachable, string.Empty, d => true, true, new object()));
+        List<DocumentInfo> found = null;
+        List<Exception> errors = TestSupport.ErrorsDuring(() => found = TestSupport.Search(new SearchSpec(unreachable, string.Empty, d => true, true, new object())));
         DocumentInfo a = DocumentManager.FindDocument(provider.Url + provider.FolderSeparator + Url("a.rslib"));
 
         Assert.Empty(found);
@@ -112,7 +110,6 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       }
       finally
       {
-        DocumentManager.Error -= onError;
         DocumentManager.Providers.Clear(false);
       }
     }

@@ -242,25 +242,25 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     {
       EventHandler<DocumentActivatedEventArgs> cancel = (s, e) => e.CancelActivation = true;
       EventHandler<DocumentActivatedEventArgs> fail = (s, e) => { throw new InvalidOperationException("cannot open"); };
-      List<Exception> errors = new List<Exception>();
-      EventHandler<ExceptionEventArgs> onError = (s, e) => errors.Add(e.Exception);
-      DocumentManager.Error += onError;
       try
       {
         DocumentActivatedEventArgs cancelled = new DocumentActivatedEventArgs(null);
-        DocumentManager.DocumentActivated += cancel;
-        DocumentManager.RaiseDocumentActivated(cancelled);
-        DocumentManager.DocumentActivated -= cancel;
-        DocumentManager.DocumentActivated += fail;
-        DocumentManager.RaiseDocumentActivated(new DocumentActivatedEventArgs(null));
+        List<Exception> errors = TestSupport.ErrorsDuring(() =>
+        {
+          DocumentManager.DocumentActivated += cancel;
+          DocumentManager.RaiseDocumentActivated(cancelled);
+          DocumentManager.DocumentActivated -= cancel;
+          DocumentManager.DocumentActivated += fail;
+          DocumentManager.RaiseDocumentActivated(new DocumentActivatedEventArgs(null));
+        });
 
         Assert.True(cancelled.CancelActivation);
         Assert.Equal("cannot open", Assert.Single(errors).Message);
       }
       finally
       {
+        DocumentManager.DocumentActivated -= cancel;
         DocumentManager.DocumentActivated -= fail;
-        DocumentManager.Error -= onError;
       }
     }
 

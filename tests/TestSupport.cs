@@ -41,6 +41,25 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     /// <summary>
+    /// Runs the action and returns the errors DocumentManager reported meanwhile.
+    /// </summary>
+    public static List<Exception> ErrorsDuring(Action action)
+    {
+      List<Exception> errors = new List<Exception>();
+      EventHandler<ExceptionEventArgs> onError = (s, e) => errors.Add(e.Exception);
+      DocumentManager.Error += onError;
+      try
+      {
+        action();
+      }
+      finally
+      {
+        DocumentManager.Error -= onError;
+      }
+      return errors;
+    }
+
+    /// <summary>
     /// Runs the search and returns the documents it found, once SearchComplete came with its tag.
     /// </summary>
     public static List<DocumentInfo> Search(SearchSpec spec)
