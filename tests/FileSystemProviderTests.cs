@@ -50,11 +50,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     [Fact]
-    public void GetParentUrlGivesTheNameOfTheParentFolder()
+    public void GetParentUrlGivesThePathOfTheParentFolder()
     {
       FileSystemDocumentProvider provider = new FileSystemDocumentProvider(TestSupport.NewFolder(), "Folder", "*.rslib");
 
-      Assert.Equal("B", provider.GetParentUrl(Path.Combine("A", "B", "c.rslib")));
+      Assert.Equal(Path.Combine("A", "B"), provider.GetParentUrl(Path.Combine("A", "B", "c.rslib")));
       Assert.Equal(string.Empty, provider.GetParentUrl(string.Empty));
     }
 
@@ -67,6 +67,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
 
       Assert.Equal(extension.Substring(1).ToUpperInvariant() + " File", DocumentHelper.GetShellTypeName(file));
       Assert.Equal(extension.Substring(1).ToUpperInvariant() + " File", DocumentHelper.GetShellTypeName(new FileInfo(Path.Combine(folder, "missing" + extension))));
+      Assert.Equal(string.Empty, DocumentHelper.GetShellTypeName(new FileInfo(Path.Combine(folder, "missing.t" + Guid.NewGuid().ToString("N")))));
       Assert.Null(DocumentHelper.GetShellIcon(file));
     }
 

@@ -100,6 +100,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       Assert.True(providers.Remove("id-b"));
       Assert.False(providers.Remove("id-b"));
       Assert.Equal(new[] { a }, providers);
+      foreach (DocumentProvider provider in providers)
+      {
+        providers.Add(new FileSystemDocumentProvider("Id-D", TestSupport.NewFolder(), "D", "*.rslib"));
+      }
+      Assert.Equal(2, providers.Count);
       providers.Clear(false);
       Assert.Empty(providers);
     }
@@ -130,12 +135,12 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     /// <summary>
-    /// A folder provider in DocumentManager.Providers whose initialisation on the thread pool has
-    /// run, so that it has its cache file.
+    /// A folder provider in DocumentManager.Providers, initialised by Add on the adding thread, so
+    /// that it has its cache file.
     /// </summary>
     private sealed class InitializedProvider : FileSystemDocumentProvider
     {
-      private readonly ManualResetEvent _initialized = new ManualResetEvent(false);
+      private Thread _initializedOn;
 
       private InitializedProvider(string id, string folder) : base(id, folder, "Cached", "*.rslib")
       {
@@ -146,14 +151,14 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       {
         InitializedProvider provider = new InitializedProvider(id, folder);
         DocumentManager.Providers.Add(provider);
-        Assert.True(provider._initialized.WaitOne(TimeSpan.FromSeconds(30)));
+        Assert.Same(Thread.CurrentThread, provider._initializedOn);
         return provider;
       }
 
       protected override void Initialize()
       {
         base.Initialize();
-        _initialized.Set();
+        _initializedOn = Thread.CurrentThread;
       }
     }
   }

@@ -23,19 +23,20 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       // The preview cache is shared and keyed by file name, so the thumbnail's name is new.
       string thumbnail = Guid.NewGuid().ToString("N") + ".png";
       new Bitmap(3, 2).Save(Path.Combine(_folder, thumbnail), ImageFormat.Png);
-      RobotAppsDocumentProvider provider = AddProvider("*.rslib", Document("a.rslib", thumbnail), Document("b.rslib", "b.rslib"), Document("c.txt", "c.txt"));
+      RobotAppsDocumentProvider provider = AddProvider("*.rslib", Document("a.rslib", thumbnail), Document("b.rslib", "b.rslib"), Document("c.txt", "c.txt"), Document("d.rslib", null));
       File.WriteAllText(Path.Combine(provider.LocalDirectory, "b.rslib"), "b");
       try
       {
         List<DocumentInfo> found = TestSupport.Search(new SearchSpec(provider, string.Empty, d => true, true, new object())).OrderBy(d => d.FileName).ToList();
 
-        Assert.Equal(new[] { "a.rslib", "b.rslib" }, found.Select(d => d.FileName));
+        Assert.Equal(new[] { "a.rslib", "b.rslib", "d.rslib" }, found.Select(d => d.FileName));
         DocumentInfo a = found[0];
         Assert.Equal(new object[] { "Title a.rslib", "Ada", "rslib", 2048L, new DateTime(2026, 1, 2, 3, 4, 5), true, false },
           new object[] { a.Title, a.Author, a.DocumentType, a.FileSize, a.LastWrite, a.Online, a.Downloaded });
         Assert.Equal(3, a.Preview.Width);
         Assert.True(found[1].Downloaded);
         Assert.Null(found[1].Preview);
+        Assert.Null(found[2].PreviewUrl);
       }
       finally
       {
@@ -45,7 +46,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
 
     [Theory]
     [InlineData("*.*", "a.rslib c.txt")]
-    [InlineData("*.txt;*.RSLIB", "c.txt")]
+    [InlineData("*.txt;*.RSLIB", "a.rslib c.txt")]
     public void TheFilterTakesNamesWithAnExtensionOrTheGivenSuffixes(string filter, string names)
     {
       RobotAppsDocumentProvider provider = AddProvider(filter, Document("a.rslib", "a.rslib"), Document("c.txt", "c.txt"), Document("README", "README"));
@@ -91,7 +92,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     [Fact]
-    public void AnUnreachableCatalogueIsEmptyAndAReachableOneFindsItsDocuments()
+    public void AnUnreachableOrForeignCatalogueIsEmptyAndAReachableOneFindsItsDocuments()
     {
       RobotAppsDocumentProvider provider = AddProvider("*.rslib", Document("a.rslib", "a.rslib"));
       RobotAppsDocumentProvider unreachable = new RobotAppsDocumentProvider(Guid.NewGuid().ToString(), "http://127.0.0.1:9/catalogue", "Unreachable", "*.*");
@@ -105,6 +106,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
 
         Assert.Empty(found);
         Assert.Empty(errors);
+        Assert.Null(new RobotAppsDocumentProvider(Guid.NewGuid().ToString(), new Uri(TestSupport.Write(_folder, "foreign.xml", "<Catalogue/>")).AbsoluteUri, "Foreign", "*.*").GetDocumentInfo(Url("a.rslib")));
         Assert.Equal("Title a.rslib", a.Title);
         Assert.Same(provider, a.Provider);
       }
@@ -133,7 +135,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
         new XElement("Author", "Ada"),
         new XElement("FileSize", "2048"),
         new XElement("LastFileUpdate", "2026-01-02T03:04:05"),
-        new XElement("ThumbnailUrl", Url(thumbnail)),
+        thumbnail == null ? null : new XElement("ThumbnailUrl", Url(thumbnail)),
         new XElement("Type", new XElement("Name", Path.GetExtension(fileName).TrimStart('.'))));
     }
 

@@ -179,6 +179,31 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     [Fact]
+    public void ABrowseWithoutAProviderOrOfAProviderThatThrowsIsLoggedAndStillCompletes()
+    {
+      List<object> completed = new List<object>();
+      EventHandler<ResultEventArgs> onComplete = (s, e) => completed.Add(e.Tag);
+      DocumentManager.BrowseComplete += onComplete;
+      TextWriter stderr = Console.Error;
+      StringWriter log = new StringWriter();
+      Console.SetError(log);
+      try
+      {
+        DocumentManager.BrowseSync(new BrowseSpec(null, string.Empty, "none"));
+        DocumentManager.BrowseSync(new BrowseSpec(new ThrowingProvider(), string.Empty, "throwing"));
+
+        Assert.Equal(new object[] { "none", "throwing" }, completed);
+        Assert.Contains("NullReferenceException", log.ToString());
+        Assert.Contains("IOException: folder gone", log.ToString());
+      }
+      finally
+      {
+        Console.SetError(stderr);
+        DocumentManager.BrowseComplete -= onComplete;
+      }
+    }
+
+    [Fact]
     public void FindDocumentFindsADocumentOfWhicheverProviderHoldsIt()
     {
       FileSystemDocumentProvider first = TestSupport.AddFolderProvider(TestSupport.NewFolder(), "*.rslib");
@@ -261,6 +286,18 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       {
         DocumentManager.DocumentActivated -= cancel;
         DocumentManager.DocumentActivated -= fail;
+      }
+    }
+
+    private sealed class ThrowingProvider : FileSystemDocumentProvider
+    {
+      public ThrowingProvider() : base(TestSupport.NewFolder(), "Throwing", "*.rslib")
+      {
+      }
+
+      protected override void Browse(BrowseSpec spec)
+      {
+        throw new IOException("folder gone");
       }
     }
 

@@ -11,10 +11,10 @@
 
 #define SHGFI_TYPENAME 1024u
 
-/* SHFILEINFO as Win32.cs marshals it: ByValTStr strings are 8-bit chars under Mono. */
+/* The shell's SHFILEINFO; ByValTStr strings are marshalled as 8-bit chars under Mono. */
 typedef struct {
     void *hIcon;
-    intptr_t iIcon;
+    int iIcon;
     unsigned int dwAttributes;
     char szDisplayName[260];
     char szTypeName[80];

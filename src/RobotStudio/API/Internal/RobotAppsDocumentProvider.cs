@@ -88,6 +88,10 @@ namespace RobotStudio.API.Internal
                 // values are not caught here and propagate.
                 return new DocumentInfo[] { };
             }
+            finally
+            {
+                webClient.Dispose();
+            }
         }
 
         DocumentInfo[] Deserialize(string serviceResponse)
@@ -107,8 +111,8 @@ namespace RobotStudio.API.Internal
             XElement folder = documents.Element("Documents");
             if (folder == null)
             {
-                // A response without a Documents root yields null rather than an empty array.
-                return null;
+                // A response without a Documents root yields an empty catalogue.
+                return new DocumentInfo[] { };
             }
             return await Task.WhenAll(folder
                 .Elements("Document")
@@ -127,8 +131,9 @@ namespace RobotStudio.API.Internal
             var author = GetPropertyValue(document, "Author");
             var version = GetPropertyValue(document, "VersionName");
 
-            // get thumbnail
+            // get thumbnail; a document without one has no preview
             var previewUrl = GetPropertyValue(document, "ThumbnailUrl");
+            Uri previewUri = string.IsNullOrEmpty(previewUrl) ? null : new Uri(previewUrl);
 
             // Commas are turned into dots and parsed invariantly, so "1,5" and "1.5" both become 2
             // after rounding to int.
@@ -146,13 +151,13 @@ namespace RobotStudio.API.Internal
 
             // asynchronously load preview
 
-            var preview = await GetPreviewAsync(new Uri(previewUrl));
-            return new DocumentInfo(this, (url), fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, online: true, downloaded: downloaded, rating: rating, previewUrl: new Uri(previewUrl));
+            var preview = await GetPreviewAsync(previewUri);
+            return new DocumentInfo(this, (url), fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, online: true, downloaded: downloaded, rating: rating, previewUrl: previewUri);
         }
 
         /// <summary>
         /// "*.*" accepts any name with an extension; otherwise each ';'-separated pattern has its
-        /// '*' removed and is matched as a case-sensitive suffix, e.g. "*.rslib" matches "a.rslib".
+        /// '*' removed and is matched as a suffix in any case, e.g. "*.rslib" matches "A.RSLIB".
         /// </summary>
         bool IsIncludedInFilter(string fileName)
         {
@@ -164,8 +169,7 @@ namespace RobotStudio.API.Internal
             var filters = this.Filter.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var filter in filters)
             {
-                // Case-sensitive and culture-sensitive comparison.
-                if (fileName.EndsWith(filter.Replace("*", "")))
+                if (fileName.EndsWith(filter.Replace("*", ""), StringComparison.OrdinalIgnoreCase))
                     return true;
             }
 
@@ -239,10 +243,12 @@ namespace RobotStudio.API.Internal
             {
                 try
                 {
-                    WebClient webClient = new WebClient();
                     // A failed download can leave no file, in which case LoadCachedImage returns
                     // null.
-                    await webClient.DownloadFileTaskAsync(previewUrl, cachedPreviewPath);
+                    using (WebClient webClient = new WebClient())
+                    {
+                        await webClient.DownloadFileTaskAsync(previewUrl, cachedPreviewPath);
+                    }
                 }
                 catch(WebException)
                 {

@@ -38,7 +38,7 @@ namespace RobotStudio.API.Internal
         internal struct SHFILEINFO
         {
             public IntPtr hIcon;
-            public IntPtr iIcon;
+            public int iIcon;
             public uint dwAttributes;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string szDisplayName;
@@ -75,7 +75,7 @@ namespace RobotStudio.API.Internal
                     _shellTypes[fi.Extension] = typeName;
                 }
             }
-            return typeName;
+            return typeName ?? string.Empty;
         }
         
         public static Bitmap GetShellIcon(FileInfo fi)

@@ -29,6 +29,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		private static readonly Collection<Type> _providerTypes;
 		private static readonly Collection<UrlSubstitution> _urlSubstitutions;
 		private static string _configPath;
+		private static Timer _purgeTimer;
 		/// <summary>
 		/// Volatile because worker threads read it in the search loop and in the Raise methods
 		/// while Shutdown sets it on another thread.
@@ -50,7 +51,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			DocumentManager._xmlReaderSettings.NameTable = new NameTable();
 			// Validation uses the schema under the application's data directory; every file loaded
 			// with these settings must match it.
-			DocumentManager._xmlReaderSettings.Schemas.Add("urn:dravevio-robotics-robotstudio-documentprovider", new XmlTextReader(Path.Combine(RobotStudioAPI.DataDirectory, "Schemas\\DocumentProviderSchema.xsd")));
+			using (XmlTextReader schemaReader = new XmlTextReader(Path.Combine(RobotStudioAPI.DataDirectory, "Schemas\\DocumentProviderSchema.xsd")))
+			{
+				DocumentManager._xmlReaderSettings.Schemas.Add("urn:dravevio-robotics-robotstudio-documentprovider", schemaReader);
+			}
 			DocumentManager._xmlReaderSettings.ValidationType = ValidationType.Schema;
 			XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(DocumentManager._xmlReaderSettings.NameTable);
 			// The empty prefix maps to the provider namespace, so config files may omit an
@@ -79,17 +83,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			// Providers are loaded before the timer is started, so the first purge already sees
 			// them.
 			DocumentManager.LoadProviders();
-			// The timer is not stored; the first purge runs after 120000 ms, that is 2 minutes,
-			// and then every 2 minutes, passing 120 to each provider.
-			new Timer(delegate(object e)
+			// The timer is kept in a field, so it is not collected; the first purge runs after
+			// 120000 ms, that is 2 minutes, and then every 2 minutes, passing 120 to each provider.
+			(DocumentManager._purgeTimer = new Timer(delegate(object e)
 			{
-				// Runs on a timer thread and enumerates Providers without taking the lock the
-				// search and browse threads use.
+				// Runs on a timer thread and enumerates a copy of Providers taken under their lock.
 				foreach (DocumentProvider current in DocumentManager.Providers)
 				{
 					current.TimerPurgeCache(120);
 				}
-			}).Change(120000, 120000);
+			})).Change(120000, 120000);
 		}
 
 		/// <summary>
@@ -207,9 +210,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			XmlDocument xmlDocument = new XmlDocument();
 			try
 			{
-				XmlReader reader = XmlReader.Create(fileName, DocumentManager._xmlReaderSettings, DocumentManager._xmlParserContext);
-				xmlDocument.Load(reader);
-				reader.Close();
+				using (XmlReader reader = XmlReader.Create(fileName, DocumentManager._xmlReaderSettings, DocumentManager._xmlParserContext))
+				{
+					xmlDocument.Load(reader);
+				}
 				// The schema alone does not fix the root element name, so it is checked here.
 				if (xmlDocument.DocumentElement.LocalName != "DocumentProviders")
 				{
@@ -689,20 +693,27 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			BrowseSpec browseSpec = (BrowseSpec)arg;
 			lock (DocumentManager.Providers)
 			{
-				// Browse needs a provider in the spec; a null one throws a NullReferenceException
-				// on this worker thread.
+				// Browse needs a provider in the spec; a null one, like a provider that throws, is
+				// logged as in a search, and BrowseComplete is still raised.
 				DocumentProvider provider = browseSpec.Provider;
-				provider.FolderResult += new System.EventHandler<FolderEventArgs>(DocumentManager.provider_FolderResult);
-				provider.DocumentResult += new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
-				provider.Error += new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
+				try
+				{
+					provider.FolderResult += new System.EventHandler<FolderEventArgs>(DocumentManager.provider_FolderResult);
+					provider.DocumentResult += new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
+					provider.Error += new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
 
-        // There is no try here, so an exception leaves the handlers attached and BrowseComplete is
-        // never raised.
-        provider.Browse(browseSpec);
-				
-        provider.FolderResult -= new System.EventHandler<FolderEventArgs>(DocumentManager.provider_FolderResult);
-				provider.DocumentResult -= new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
-				provider.Error -= new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
+					provider.Browse(browseSpec);
+				}
+				catch (System.Exception e)
+				{
+					ApplicationLogger.LogException(e, false);
+				}
+				if (provider != null)
+				{
+					provider.FolderResult -= new System.EventHandler<FolderEventArgs>(DocumentManager.provider_FolderResult);
+					provider.DocumentResult -= new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
+					provider.Error -= new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
+				}
 			}
 			DocumentManager.RaiseComplete(DocumentManager.BrowseComplete, browseSpec.Tag);
 		}
@@ -726,7 +737,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			{
 				return;
 			}
-			if (DocumentManager.DocumentResult == null)
+			// The event is read once, so a handler removed meanwhile cannot leave it null below.
+			System.EventHandler<DocumentEventArgs> eh = DocumentManager.DocumentResult;
+			if (eh == null)
 			{
 				return;
 			}
@@ -735,7 +748,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			{
 				// Each handler is invoked on the user-interface thread one at a time, so one
 				// failing handler stops the rest.
-				System.Delegate[] invocationList = DocumentManager.DocumentResult.GetInvocationList();
+				System.Delegate[] invocationList = eh.GetInvocationList();
 				for (int i = 0; i < invocationList.Length; i++)
 				{
 					System.EventHandler<DocumentEventArgs> handler = (System.EventHandler<DocumentEventArgs>)invocationList[i];
@@ -751,7 +764,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			}
 			// Already on the user-interface thread, or with no synchronizer, handlers run
 			// directly.
-			DocumentManager.DocumentResult(null, e);
+			eh(null, e);
 		}
 
 		/// <summary>
@@ -773,14 +786,15 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			{
 				return;
 			}
-			if (DocumentManager.FolderResult == null)
+			System.EventHandler<FolderEventArgs> eh = DocumentManager.FolderResult;
+			if (eh == null)
 			{
 				return;
 			}
 			ISynchronizeInvoke synchronizeInvoke = RobotStudioAPI.SynchronizeInvoke;
 			if (synchronizeInvoke != null && synchronizeInvoke.InvokeRequired)
 			{
-				System.Delegate[] invocationList = DocumentManager.FolderResult.GetInvocationList();
+				System.Delegate[] invocationList = eh.GetInvocationList();
 				for (int i = 0; i < invocationList.Length; i++)
 				{
 					System.EventHandler<FolderEventArgs> handler = (System.EventHandler<FolderEventArgs>)invocationList[i];
@@ -792,7 +806,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 				}
 				return;
 			}
-			DocumentManager.FolderResult(null, e);
+			eh(null, e);
 		}
 
 		/// <summary>
@@ -814,14 +828,15 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			{
 				return;
 			}
-			if (DocumentManager.Error == null)
+			System.EventHandler<ExceptionEventArgs> eh = DocumentManager.Error;
+			if (eh == null)
 			{
 				return;
 			}
 			ISynchronizeInvoke synchronizeInvoke = RobotStudioAPI.SynchronizeInvoke;
 			if (synchronizeInvoke != null && synchronizeInvoke.InvokeRequired)
 			{
-				System.Delegate[] invocationList = DocumentManager.Error.GetInvocationList();
+				System.Delegate[] invocationList = eh.GetInvocationList();
 				for (int i = 0; i < invocationList.Length; i++)
 				{
 					System.EventHandler<ExceptionEventArgs> handler = (System.EventHandler<ExceptionEventArgs>)invocationList[i];
@@ -835,7 +850,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 				}
 				return;
 			}
-			DocumentManager.Error(null, e);
+			eh(null, e);
 		}
 
 		/// <summary>
@@ -855,14 +870,15 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		{
 			// There is no shutdown check here, unlike the other Raise methods, so progress can
 			// still arrive during shutdown.
-			if (DocumentManager.Progress == null)
+			System.EventHandler<FolderEventArgs> eh = DocumentManager.Progress;
+			if (eh == null)
 			{
 				return;
 			}
 			ISynchronizeInvoke synchronizeInvoke = RobotStudioAPI.SynchronizeInvoke;
 			if (synchronizeInvoke != null && synchronizeInvoke.InvokeRequired)
 			{
-				System.Delegate[] invocationList = DocumentManager.Progress.GetInvocationList();
+				System.Delegate[] invocationList = eh.GetInvocationList();
 				for (int i = 0; i < invocationList.Length; i++)
 				{
 					System.EventHandler<FolderEventArgs> handler = (System.EventHandler<FolderEventArgs>)invocationList[i];
@@ -876,7 +892,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 				}
 				return;
 			}
-			DocumentManager.Progress(null, e);
+			eh(null, e);
 		}
 
 		/// <summary>

@@ -14,12 +14,15 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
     #region IEnumerable<DocumentProvider> Members
 
     /// <summary>
-    /// Enumerates the live list without a lock, so a concurrent Add or Remove can break an
-    /// enumeration already in progress.
+    /// Enumerates a copy of the list taken under the lock, so a concurrent Add or Remove cannot
+    /// break an enumeration already in progress.
     /// </summary>
     public IEnumerator<DocumentProvider> GetEnumerator()
     {
-      return _list.GetEnumerator();
+      lock (this)
+      {
+        return _list.ToList().GetEnumerator();
+      }
     }
 
     #endregion
@@ -37,19 +40,19 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 
     public void Add(DocumentProvider item)
     {
-      // Ids are compared case-insensitively; this check runs outside the lock, so two parallel
-      // Adds with the same Id can both get through.
-      if (Contains(item.Id))
-      {
-        throw new ArgumentException("Id already exists in collection");
-      }
       lock (this)
       {
+        // Ids are compared case-insensitively; the check runs under the lock, so of two parallel
+        // Adds with the same Id only one gets through.
+        if (Contains(item.Id))
+        {
+          throw new ArgumentException("Id already exists in collection");
+        }
         _list.Add(item);
+        // Initialize runs before the lock is released, so no caller uses or removes the provider
+        // before its cache path exists.
+        ThreadInitProvider(item);
       }
-      // Initialize runs on the thread pool, so a provider may be used before its cache path
-      // exists.
-      ThreadPool.QueueUserWorkItem(ThreadInitProvider, item);
     }
 
     public bool Remove(DocumentProvider item)
@@ -83,14 +86,17 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
     {
       get
       {
-        foreach (DocumentProvider item in _list)
+        lock (this)
         {
-          if (string.Equals(item.Id, id, StringComparison.InvariantCultureIgnoreCase))
+          foreach (DocumentProvider item in _list)
           {
-            return item;
+            if (string.Equals(item.Id, id, StringComparison.InvariantCultureIgnoreCase))
+            {
+              return item;
+            }
           }
+          return null;
         }
-        return null;
       }
     }
 
@@ -125,14 +131,17 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 
     public bool Contains(string id)
     {
-      foreach (DocumentProvider item in _list)
+      lock (this)
       {
-        if (string.Equals(item.Id, id, StringComparison.InvariantCultureIgnoreCase))
+        foreach (DocumentProvider item in _list)
         {
-          return true;
+          if (string.Equals(item.Id, id, StringComparison.InvariantCultureIgnoreCase))
+          {
+            return true;
+          }
         }
+        return false;
       }
-      return false;
     }
 
     public void CopyTo(DocumentProvider[] array, int arrayIndex)

@@ -385,9 +385,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
       {
         return string.Empty;
       }
-      // Returns only the name of the parent folder, not its full path; for example "A\B\c.doc"
-      // gives "B".
-      return Path.GetFileName(Path.GetDirectoryName(url));
+      // Returns the relative path of the parent folder; for example "A\B\c.doc" gives "A\B".
+      return Path.GetDirectoryName(url);
     }
 
     public override void SaveConfiguration(System.Xml.XmlElement configElement)
