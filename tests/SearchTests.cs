@@ -116,19 +116,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       DocumentManager.Providers.Add(broken);
       FileSystemDocumentProvider next = TestSupport.AddFolderProvider(TestSupport.NewFolder(), "*.rslib");
       TestSupport.Write(next.Url, "a.rslib", "a");
-      TextWriter stderr = Console.Error;
-      StringWriter log = new StringWriter();
-      Console.SetError(log);
       try
       {
-        var found = TestSupport.Search(new SearchSpec(null, string.Empty, d => true, true, new object()));
+        List<DocumentInfo> found = null;
+        string log = TestSupport.LogDuring(() => found = TestSupport.Search(new SearchSpec(null, string.Empty, d => true, true, new object())));
 
         Assert.Equal(new[] { "a.rslib" }, found.Select(d => d.FileName));
-        Assert.Contains("XmlException", log.ToString());
+        Assert.Contains("XmlException", log);
       }
       finally
       {
-        Console.SetError(stderr);
         DocumentManager.Providers.Clear(false);
       }
     }
@@ -184,21 +181,20 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
       List<object> completed = new List<object>();
       EventHandler<ResultEventArgs> onComplete = (s, e) => completed.Add(e.Tag);
       DocumentManager.BrowseComplete += onComplete;
-      TextWriter stderr = Console.Error;
-      StringWriter log = new StringWriter();
-      Console.SetError(log);
       try
       {
-        DocumentManager.BrowseSync(new BrowseSpec(null, string.Empty, "none"));
-        DocumentManager.BrowseSync(new BrowseSpec(new ThrowingProvider(), string.Empty, "throwing"));
+        string log = TestSupport.LogDuring(() =>
+        {
+          DocumentManager.BrowseSync(new BrowseSpec(null, string.Empty, "none"));
+          DocumentManager.BrowseSync(new BrowseSpec(new ThrowingProvider(), string.Empty, "throwing"));
+        });
 
         Assert.Equal(new object[] { "none", "throwing" }, completed);
-        Assert.Contains("NullReferenceException", log.ToString());
-        Assert.Contains("IOException: folder gone", log.ToString());
+        Assert.Contains("NullReferenceException", log);
+        Assert.Contains("IOException: folder gone", log);
       }
       finally
       {
-        Console.SetError(stderr);
         DocumentManager.BrowseComplete -= onComplete;
       }
     }

@@ -60,6 +60,25 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents.Tests
     }
 
     /// <summary>
+    /// Runs the action and returns what the application's log (standard error) got meanwhile.
+    /// </summary>
+    public static string LogDuring(Action action)
+    {
+      TextWriter stderr = Console.Error;
+      StringWriter log = new StringWriter();
+      Console.SetError(log);
+      try
+      {
+        action();
+      }
+      finally
+      {
+        Console.SetError(stderr);
+      }
+      return log.ToString();
+    }
+
+    /// <summary>
     /// Runs the search and returns the documents it found, once SearchComplete came with its tag.
     /// </summary>
     public static List<DocumentInfo> Search(SearchSpec spec)
