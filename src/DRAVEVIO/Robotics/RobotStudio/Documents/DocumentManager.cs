@@ -88,9 +88,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			(DocumentManager._purgeTimer = new Timer(delegate(object e)
 			{
 				// Runs on a timer thread and enumerates a copy of Providers taken under their lock.
-				foreach (DocumentProvider current in DocumentManager.Providers)
+				foreach (DocumentProvider provider in DocumentManager.Providers)
 				{
-					current.TimerPurgeCache(120);
+					provider.TimerPurgeCache(120);
 				}
 			})).Change(120000, 120000);
 		}
@@ -119,14 +119,13 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			}
 			// Each station library component from an installed extension package becomes its own
 			// provider over its folder.
-			IEnumerable<PackageComponent> componentsByType = ExtensionManager.Instance.GetComponentsByType(PackageComponentType.StationLibraries);
-			foreach (PackageComponent current in componentsByType)
+			foreach (PackageComponent component in ExtensionManager.Instance.GetComponentsByType(PackageComponentType.StationLibraries))
 			{
 				try
 				{
 					// Only files matching *.rslib are listed from the component folder, titled by
 					// the package name.
-					FileSystemDocumentProvider fileSystemDocumentProvider = new FileSystemDocumentProvider(current.FullPath, current.Package.Title, "*.rslib");
+					FileSystemDocumentProvider fileSystemDocumentProvider = new FileSystemDocumentProvider(component.FullPath, component.Package.Title, "*.rslib");
 					// Not persistent, so ExportProviders leaves these out and they are rebuilt
 					// from the packages on every start.
 					fileSystemDocumentProvider.Persistent = false;
@@ -138,7 +137,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 				catch (System.Exception ex)
 				{
 					// One bad component is logged and skipped; the rest still get added.
-					Logger.AddMessage(new ExceptionLogMessage(string.Format("Failed to add libraries from Distribution Package {0}, component {1} to the gallery.", current.Package.Title, current.Name), ex));
+					Logger.AddMessage(new ExceptionLogMessage(string.Format("Failed to add libraries from Distribution Package {0}, component {1} to the gallery.", component.Package.Title, component.Name), ex));
 				}
 			}
 		}
@@ -206,7 +205,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// </summary>
 		public static IEnumerable<DocumentProvider> LoadProviders(string fileName)
 		{
-      List<DocumentProvider> list = new List<DocumentProvider>();
+      List<DocumentProvider> providers = new List<DocumentProvider>();
 			XmlDocument xmlDocument = new XmlDocument();
 			try
 			{
@@ -227,29 +226,29 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			{
 				DocumentManager.RaiseError(new ExceptionEventArgs(e));
 			}
-			foreach (XmlElement xmlElement in xmlDocument.SelectNodes("/DocumentProviders/DocumentProvider"))
+			foreach (XmlElement providerElement in xmlDocument.SelectNodes("/DocumentProviders/DocumentProvider"))
 			{
 				try
 				{
 					// The type attribute holds "FullName, AssemblyName" as written by
 					// ExportProviders; an unresolved type returns null and is skipped silently.
-					System.Type type = System.Type.GetType(xmlElement.GetAttribute("type"));
-					if (!(type == null))
+					System.Type type = System.Type.GetType(providerElement.GetAttribute("type"));
+					if (type != null)
 					{
 						// Each provider type needs a public parameterless constructor; otherwise
 						// the lookup returns null, the call throws, and the error is reported.
 						DocumentProvider documentProvider = (DocumentProvider)type.GetConstructor(System.Type.EmptyTypes).Invoke(new object[0]);
-						documentProvider.LoadConfiguration(xmlElement);
-						list.Add(documentProvider);
+						documentProvider.LoadConfiguration(providerElement);
+						providers.Add(documentProvider);
 					}
 				}
-				catch (System.Exception e2)
+				catch (System.Exception e)
 				{
 					// A failure in one element is reported and the next element is still tried.
-					DocumentManager.RaiseError(new ExceptionEventArgs(e2));
+					DocumentManager.RaiseError(new ExceptionEventArgs(e));
 				}
 			}
-			return list;
+			return providers;
 		}
 
 		/// <summary>
@@ -263,9 +262,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// <param name="fileName">The configuration file.</param>
 		private static void ImportProviders(string fileName)
 		{
-			foreach (DocumentProvider current in DocumentManager.LoadProviders(fileName))
+			foreach (DocumentProvider provider in DocumentManager.LoadProviders(fileName))
 			{
-				DocumentManager.Providers.Add(current);
+				DocumentManager.Providers.Add(provider);
 			}
 		}
 
@@ -283,34 +282,34 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// If the file already existing it willi be overwritten.</param>
 		private static void ExportProviders(string fileName)
 		{
-			List<DocumentProvider> list = new List<DocumentProvider>();
-			foreach (DocumentProvider current in DocumentManager.Providers)
+			List<DocumentProvider> providers = new List<DocumentProvider>();
+			foreach (DocumentProvider provider in DocumentManager.Providers)
 			{
 				// Only persistent providers are saved, which leaves out the package library
 				// providers created at startup.
-				if (current.Persistent)
+				if (provider.Persistent)
 				{
-					list.Add(current);
+					providers.Add(provider);
 				}
 			}
-			DocumentManager.ExportProviders(fileName, list);
+			DocumentManager.ExportProviders(fileName, providers);
 		}
 		public static void ExportProviders(string fileName, IEnumerable<DocumentProvider> providers)
 		{
 			XmlDocument xmlDocument = new XmlDocument();
-			XmlElement xmlElement = xmlDocument.CreateElement("DocumentProviders");
-			xmlDocument.AppendChild(xmlElement);
-			foreach (DocumentProvider current in providers)
+			XmlElement root = xmlDocument.CreateElement("DocumentProviders");
+			xmlDocument.AppendChild(root);
+			foreach (DocumentProvider provider in providers)
 			{
-				XmlElement xmlElement2 = xmlDocument.CreateElement("DocumentProvider");
+				XmlElement providerElement = xmlDocument.CreateElement("DocumentProvider");
 				// Writes the type name with the short assembly name so that Type.GetType can
 				// resolve it again on load.
-				string value = current.GetType().FullName + ", " + current.GetType().Assembly.GetName().Name;
-				xmlElement2.SetAttribute("type", value);
-				xmlElement.AppendChild(xmlElement2);
+				string typeName = provider.GetType().FullName + ", " + provider.GetType().Assembly.GetName().Name;
+				providerElement.SetAttribute("type", typeName);
+				root.AppendChild(providerElement);
 				// The element is attached before the provider fills it, so the provider writes
 				// into a node already in the document.
-				current.SaveConfiguration(xmlElement2);
+				provider.SaveConfiguration(providerElement);
 			}
 			// Overwrites any existing file at that path.
 			xmlDocument.Save(fileName);
@@ -377,21 +376,21 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// URL, or null if not found.</returns>
 		public static DocumentInfo FindDocument(string documentUrl)
 		{
-			foreach (DocumentProvider current in DocumentManager.Providers)
+			foreach (DocumentProvider provider in DocumentManager.Providers)
 			{
 				// The URL is matched by prefix against each provider in order, and the first match
 				// wins even if GetDocumentInfo returns null.
-				if (documentUrl.StartsWith(current.Url, System.StringComparison.InvariantCultureIgnoreCase))
+				if (documentUrl.StartsWith(provider.Url, System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					// Removes the provider URL and one folder separator, leaving the relative part
 					// the provider expects.
-					return current.GetDocumentInfo(documentUrl.Substring(current.Url.Length + current.FolderSeparator.Length));
+					return provider.GetDocumentInfo(documentUrl.Substring(provider.Url.Length + provider.FolderSeparator.Length));
 				}
 				// The + 1 assumes a one-character separator after LocalDirectory; providers without
 				// a local directory are skipped, so an empty prefix cannot match every path.
-				if (!string.IsNullOrEmpty(current.LocalDirectory) && documentUrl.StartsWith(current.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
+				if (!string.IsNullOrEmpty(provider.LocalDirectory) && documentUrl.StartsWith(provider.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
 				{
-					return current.GetLocalCopyInfo(documentUrl.Substring(current.LocalDirectory.Length + 1));
+					return provider.GetLocalCopyInfo(documentUrl.Substring(provider.LocalDirectory.Length + 1));
 				}
 			}
 			return null;
@@ -443,18 +442,18 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// document with such a local copy was found.</returns>
 		public static DocumentInfo GetLocalCopyInfo(string localPath)
 		{
-			foreach (DocumentProvider current in DocumentManager.Providers)
+			foreach (DocumentProvider provider in DocumentManager.Providers)
 			{
 				// Providers without a local directory are skipped, so an empty prefix cannot match
 				// every path.
-				if (!string.IsNullOrEmpty(current.LocalDirectory) && localPath.StartsWith(current.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
+				if (!string.IsNullOrEmpty(provider.LocalDirectory) && localPath.StartsWith(provider.LocalDirectory, System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					try
 					{
 						// Skips the directory and one separator character to get the
 						// provider-relative name.
-						string urlOfLocalCopy = localPath.Substring(current.LocalDirectory.Length + 1);
-						DocumentInfo localCopyInfo = current.GetLocalCopyInfo(urlOfLocalCopy);
+						string urlOfLocalCopy = localPath.Substring(provider.LocalDirectory.Length + 1);
+						DocumentInfo localCopyInfo = provider.GetLocalCopyInfo(urlOfLocalCopy);
 						// A null result passes the search on to the next provider whose directory
 						// also matches.
 						if (localCopyInfo != null)
@@ -496,17 +495,17 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		{
 			// The longest Url is tried first, so a deeper folder wins over its parent when both
 			// are prefixes.
-			foreach (UrlSubstitution current in 
+			foreach (UrlSubstitution substitution in 
 				from s in DocumentManager.UrlSubstitutions
 				where !string.IsNullOrEmpty(s.Url)
 				orderby s.Url.Length descending
 				select s)
 			{
-				if (originalUrl.StartsWith(current.Url, System.StringComparison.InvariantCultureIgnoreCase))
+				if (originalUrl.StartsWith(substitution.Url, System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					// Keeps the rest of the path, case as given; for example, with Url C:\Apps and
 					// Id %X%, C:\Apps\a.rslib becomes %X%\a.rslib.
-					return current.Id + originalUrl.Substring(current.Url.Length);
+					return substitution.Id + originalUrl.Substring(substitution.Url.Length);
 				}
 			}
 			// An empty string, not null, means that no substitution applied.
@@ -522,16 +521,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 		/// performed.</returns>
 		public static string FindReverseSubstitution(string urlWithSubstitution)
 		{
-			foreach (UrlSubstitution current in 
+			foreach (UrlSubstitution substitution in 
 				from s in DocumentManager.UrlSubstitutions
 				where !string.IsNullOrEmpty(s.Url)
 				select s)
 			{
 				// Placeholder match is ordinal and case-sensitive, unlike the forward match, and
 				// uses list order rather than length.
-				if (urlWithSubstitution.StartsWith(current.Id))
+				if (urlWithSubstitution.StartsWith(substitution.Id))
 				{
-					return current.Url + urlWithSubstitution.Substring(current.Id.Length);
+					return substitution.Url + urlWithSubstitution.Substring(substitution.Id.Length);
 				}
 			}
 			return string.Empty;
@@ -638,7 +637,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 			// time.
 			lock (DocumentManager.Providers)
 			{
-				foreach (DocumentProvider current in DocumentManager.Providers)
+				foreach (DocumentProvider provider in DocumentManager.Providers)
 				{
 					// Shutdown returns without SearchComplete, while Abort breaks out and still
 					// raises it.
@@ -652,16 +651,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 					}
 					// A spec with a provider targets only that one; a null provider searches every
 					// included, available provider.
-					if (current.Available && (current == searchSpec.Provider || (searchSpec.Provider == null && current.IncludeInSearch)))
+					if (provider.Available && (provider == searchSpec.Provider || (searchSpec.Provider == null && provider.IncludeInSearch)))
 					{
 						// Handlers are attached only for this search so that results are relayed
 						// only while this provider runs.
-						current.DocumentResult += new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
-						current.Error += new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
-						current.Progress += new System.EventHandler<FolderEventArgs>(DocumentManager.provider_Progress);
+						provider.DocumentResult += new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
+						provider.Error += new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
+						provider.Progress += new System.EventHandler<FolderEventArgs>(DocumentManager.provider_Progress);
 						try
 						{
-							current.Search(searchSpec);
+							provider.Search(searchSpec);
 						}
 						catch (System.Exception e)
 						{
@@ -671,9 +670,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 						}
 						// Detaching here, after the catch, keeps handlers from adding up across
 						// searches.
-						current.DocumentResult -= new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
-						current.Error -= new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
-						current.Progress -= new System.EventHandler<FolderEventArgs>(DocumentManager.provider_Progress);
+						provider.DocumentResult -= new System.EventHandler<DocumentEventArgs>(DocumentManager.provider_DocumentResult);
+						provider.Error -= new System.EventHandler<ExceptionEventArgs>(DocumentManager.provider_Error);
+						provider.Progress -= new System.EventHandler<FolderEventArgs>(DocumentManager.provider_Progress);
 					}
 				}
 			}
