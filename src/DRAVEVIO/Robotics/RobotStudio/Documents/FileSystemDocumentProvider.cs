@@ -210,26 +210,26 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 
     public override DocumentInfo GetDocumentInfo(string documentUrl)
     {
-      string fulldocempath = Path.Combine(Url, documentUrl);
-      FileInfo info = new FileInfo(fulldocempath);
-      DocumentInfo file;
+      string fullDocumentPath = Path.Combine(Url, documentUrl);
+      FileInfo info = new FileInfo(fullDocumentPath);
+      DocumentInfo docInfo;
       // The cache is reused only while the stored write time equals the file's current UTC write
       // time; any change rebuilds the entry.
-      if (!InfoCache.TryGetValue(documentUrl, out file)
-        || file.LastWrite != info.LastWriteTimeUtc)
+      if (!InfoCache.TryGetValue(documentUrl, out docInfo)
+        || docInfo.LastWrite != info.LastWriteTimeUtc)
       {
         // For a file that no longer exists this returns the stale cached entry if there is one,
         // otherwise null.
         if (!info.Exists)
         {
-          return file;
+          return docInfo;
         }
         DRAVEVIO.Robotics.RobotStudio.DocumentInfo docext = null;
         try
         {
           // A file with unreadable metadata is still listed, using shell values in place of the
           // missing ones.
-          docext = DRAVEVIO.Robotics.RobotStudio.DocumentInfo.FromFile(fulldocempath);
+          docext = DRAVEVIO.Robotics.RobotStudio.DocumentInfo.FromFile(fullDocumentPath);
         }
         catch
         { }
@@ -262,7 +262,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
           // "weld_cell.rsstn" gives "weld cell".
           title = Path.GetFileNameWithoutExtension(info.Name).Replace('_', ' ');
         }
-        file = new DocumentInfo(this, documentUrl,
+        docInfo = new DocumentInfo(this, documentUrl,
           info.Name,
           title,
           documentType,
@@ -272,9 +272,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
           preview,
           info.Length,
           info.LastWriteTimeUtc);
-        InfoCache[documentUrl] = file;
+        InfoCache[documentUrl] = docInfo;
       }
-      return file;
+      return docInfo;
     }
 
     public override FolderInfo GetFolderInfo(string folderUrl)
