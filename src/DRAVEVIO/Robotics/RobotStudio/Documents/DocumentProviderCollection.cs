@@ -51,7 +51,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
         _list.Add(item);
         // Initialize runs before the lock is released, so no caller uses or removes the provider
         // before its cache path exists.
-        ThreadInitProvider(item);
+        InitProvider(item);
       }
     }
 
@@ -161,9 +161,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.Documents
 
     #endregion
 
-    private static void ThreadInitProvider(object arg)
+    private static void InitProvider(DocumentProvider provider)
     {
-      DocumentProvider provider = (DocumentProvider)arg;
       provider.Initialize();
     }
 
