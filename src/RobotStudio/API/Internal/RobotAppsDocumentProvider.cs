@@ -79,8 +79,7 @@ namespace RobotStudio.API.Internal
             {
                 Uri uri = new Uri(Url);
                 string response = webClient.DownloadString(uri);
-                DocumentInfo[] result = Deserialize(response);
-                return result;
+                return Deserialize(response);
             }
             catch (WebException)
             {
@@ -152,7 +151,7 @@ namespace RobotStudio.API.Internal
             // asynchronously load preview
 
             var preview = await GetPreviewAsync(previewUri);
-            return new DocumentInfo(this, (url), fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, online: true, downloaded: downloaded, rating: rating, previewUrl: previewUri);
+            return new DocumentInfo(this, url, fileName, title, fileType, author, version, string.Empty, preview, fileSize, lastFileUpdate, online: true, downloaded: downloaded, rating: rating, previewUrl: previewUri);
         }
 
         /// <summary>

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
-
 namespace DRAVEVIO.Robotics.RobotStudio.Documents
 {
         /// <summary>
